@@ -36,12 +36,12 @@ namespace OrthogonalSimpleApp
 
             Stopwatch w = new Stopwatch();
             
-            // The loop bound is inclusive: with start 1 and upto 2000, it writes 2001 invoices
-            // numbered 1 to 2001.
+            // The loop writes upto invoices: with start 1 and upto 2000, they are numbered 1 to
+            // 2000.
             int start = 1;
             int upto = 2000;
             w.Start();
-            for (int i =start; i <= start+upto; i++)
+            for (int i =start; i < start+upto; i++)
             {
                 Item a = new Item { ArticleId = 1, Description = "Article 1" };
                 Item b = new Item { ArticleId = 2, Description = "Article 2" };

@@ -9,17 +9,13 @@ using Lucene.Net.Index;
 using Lucene.Net.Util;
 using Lucene.Net.Analysis;
 using System.IO;
-using Lucene.Net.Analysis.Tokenattributes;
 using Orthogonal.Utils;
 using Orthogonal.Aspect;
-using Orthogonal.Core;
 using Lucene.Net.Documents;
 using Orthogonal.Infrastructure;
 using Newtonsoft.Json;
 using Orthogonal.Serializer;
 using Orthogonal.Query;
-using Orthogonal.Result;
-using Orthogonal.Engine;
 using Lucene.Net.Search;
 using System.Linq.Expressions;
 
@@ -48,13 +44,13 @@ namespace Orthogonal
             if (_directory == null)
             {
                 if (String.IsNullOrEmpty(stopwordsPath))
-                     analyzer = new StandardAnalyzer(Lucene.Net.Util.Version.LUCENE_30);
+                     analyzer = new StandardAnalyzer(LuceneVersion.LUCENE_48);
                 else
-                   analyzer = new StandardAnalyzer(Lucene.Net.Util.Version.LUCENE_30, new FileInfo(stopwordsPath));
+                   analyzer = new StandardAnalyzer(LuceneVersion.LUCENE_48, new StreamReader(stopwordsPath));
   
                 _directory = FSDirectory.Open(new DirectoryInfo(IdxPath));
-                // UNLIMITED keeps every token of long fields instead of truncating them.
-                _idxWriter = new IndexWriter(_directory, analyzer, IndexWriter.MaxFieldLength.UNLIMITED);
+                // No field length cap: every token of long fields is kept instead of truncated.
+                _idxWriter = new IndexWriter(_directory, new IndexWriterConfig(LuceneVersion.LUCENE_48, analyzer));
             }
         }
 
@@ -94,7 +90,7 @@ namespace Orthogonal
         public void Reindex<T>(bool AddOnlyDocument, List<T> objectList) where T : class
         {
             IAspectMap indexProp = AspectMapManager.GetPrimaryAspectForType<T>();
-            IndexReader idxreader = _idxWriter.GetReader();
+            IndexReader idxreader = DirectoryReader.Open(_idxWriter, true);
             IndexSearcher searcher = new IndexSearcher(idxreader);
             string key="";
             foreach (T match in objectList)
@@ -107,7 +103,6 @@ namespace Orthogonal
                 _idxWriter.AddDocument(ObjectConverterUtil.ObjectToDoc<T>(match, indexProp));
             }
             idxreader.Dispose();
-            searcher.Dispose();
         }
 
         public void RegisterMap(IAspectMap indexDefinition)
@@ -127,12 +122,12 @@ namespace Orthogonal
         /// </summary>
         public IndexReader GetSyncStorageReader()
         {
-            return _idxWriter.GetReader();
+            return DirectoryReader.Open(_idxWriter, true);
         }
         public IndexSearcher GetSearcher()
         {
-            // Read-only searcher over the committed index only; the caller must dispose it.
-            return new IndexSearcher(_directory, true);
+            // Read-only searcher over the committed index only; the caller must dispose its reader.
+            return new IndexSearcher(DirectoryReader.Open(_directory));
         }
 
         public void Flush()
@@ -175,14 +170,14 @@ namespace Orthogonal
             _idxWriter.DeleteDocuments(new Term(Infrastructure.Config.ENTITY_KEY_TERM_NAME, key));
         }
         /// <summary>
-        /// Optimize merges all segments before closing, which can be slow on a large index.
+        /// ForceMerge(1) merges all segments before closing, which can be slow on a large index.
         /// Clearing the static fields lets the next construction reopen the index.
         /// </summary>
         public void ShutDown()
         {
             if (_idxWriter != null)
             {
-                _idxWriter.Optimize();
+                _idxWriter.ForceMerge(1);
                 _idxWriter.Dispose();
             }
             _idxWriter = null;
@@ -215,7 +210,7 @@ namespace Orthogonal
             /// </summary>
             public AspectInquiry(bool sync=true)
             {
-                _idxreader = (sync) ? AspectsDataStore._idxWriter.GetReader() : IndexReader.Open(AspectsDataStore._directory,true);
+                _idxreader = (sync) ? DirectoryReader.Open(AspectsDataStore._idxWriter, true) : DirectoryReader.Open(AspectsDataStore._directory);
                 _idxSearcher = new IndexSearcher(_idxreader);
             }
             #endregion
@@ -237,7 +232,7 @@ namespace Orthogonal
                 ScoreDoc doc = GetScoreDoc<T>( key);
                 if (doc == null)
                     return null;
-                ITermFreqVector mt = _idxreader.GetTermFreqVector(doc.Doc, expressionName);
+                Terms mt = _idxreader.GetTermVector(doc.Doc, expressionName);
                 if (mt == null)
                     return null;
                 return mt.GetTerms();
@@ -261,7 +256,7 @@ namespace Orthogonal
                 if (Take == 0)
                     Take = Config.MAX_RETURNED;
                 IAspectMap primaryIndexMap = AspectMapManager.GetPrimaryAspectForType<T>();
-                int sortPropertyType = 3; //Lucene.Net.Search.SortField.STRING;
+                SortFieldType sortPropertyType = SortFieldType.STRING;
                 if (sortProperty != null)
                     sortPropertyType = ObjectConverterUtil.GetSortPropertyType(typeof(T).GetProperty(sortProperty).PropertyType);
                 IEnumerable<ScoreDoc> scoreDocs = RetrieveScoreDocs<T>(whereClause, out totalResults, Skip, Take, sortProperty, sortPropertyType, direction);
@@ -286,7 +281,7 @@ namespace Orthogonal
             {
                 if (Take == 0)
                     Take = Config.MAX_RETURNED;
-                IEnumerable<ScoreDoc> scoreDocs = RetrieveScoreDocs(whereClause, out totalResults, Skip, Take, null, Lucene.Net.Search.SortField.STRING);
+                IEnumerable<ScoreDoc> scoreDocs = RetrieveScoreDocs(whereClause, out totalResults, Skip, Take, null, SortFieldType.STRING);
                 List<Object> retlist = new List<object>();
                 Document doc;
                 Type outputType;
@@ -306,13 +301,13 @@ namespace Orthogonal
             /// </summary>
             public void Count(IAspectQuery whereClause, out int totalResults)
             {
-                RetrieveScoreDocs(whereClause, out totalResults, 0, 0, null, Lucene.Net.Search.SortField.STRING);
+                RetrieveScoreDocs(whereClause, out totalResults, 0, 0, null, SortFieldType.STRING);
             }
 
             public void Count<T>(IAspectQuery whereClause, out int totalResults) where T : class
             {
                 IAspectMap primaryIndexMap = AspectMapManager.GetPrimaryAspectForType<T>();
-                RetrieveScoreDocs<T>(whereClause, out totalResults, 0, 0, null, Lucene.Net.Search.SortField.STRING);
+                RetrieveScoreDocs<T>(whereClause, out totalResults, 0, 0, null, SortFieldType.STRING);
                
             }
 
@@ -338,7 +333,7 @@ namespace Orthogonal
                 string key = ObjectConverterUtil.BuildObjectKey<T>(queryObject, primaryIndexMap as PrimaryAspectMap<T>);
 
                 Lucene.Net.Search.TopDocs queryObjectDoc = _idxSearcher.Search(new TermQuery(new Term(Infrastructure.Config.ENTITY_KEY_TERM_NAME, key)), 1);
-                if (queryObjectDoc.ScoreDocs.Length > 1)
+                if (queryObjectDoc.TotalHits > 1)
                     throw new ApplicationException("Duplicate object are present for Object " + typeof(T).FullName + " Key " + Infrastructure.Config.ENTITY_KEY_TERM_NAME + ":" + key);
 
                 // If the query object is not in the index, ScoreDocs is empty and this indexing
@@ -346,10 +341,10 @@ namespace Orthogonal
                 ScoreDoc scoreDoc = queryObjectDoc.ScoreDocs[0];
                 // The comparing property must be indexed with term vectors; otherwise this returns
                 // null and the loop below throws.
-                ITermFreqVector termFreqV = _idxreader.GetTermFreqVector(scoreDoc.Doc, testComparingProperty);
+                Terms termFreqV = _idxreader.GetTermVector(scoreDoc.Doc, testComparingProperty);
 
                 AspectQuery aspectQry = new AspectQuery();
-                for (int i = 0; i < termFreqV.Size; i++)
+                for (int i = 0; i < termFreqV.Count; i++)
                 {
                     // Terms are lowercased before being added as optional clauses, so a document
                     // matching more of them ranks higher.
@@ -384,7 +379,7 @@ namespace Orthogonal
                     Take = Config.MAX_RETURNED;
                 IAspectMap primaryIndexMap = AspectMapManager.GetPrimaryAspectForType<T>();
 
-                int sortPropertyType = sortProperty == null ? Lucene.Net.Search.SortField.STRING : ObjectConverterUtil.GetSortPropertyType(sortProperty.ReturnType);
+                SortFieldType sortPropertyType = sortProperty == null ? SortFieldType.STRING : ObjectConverterUtil.GetSortPropertyType(typeof(T).GetProperty(StaticReflection.GetMemberName<T>(sortProperty)).PropertyType);
                 IEnumerable<ScoreDoc> scoreDocs = RetrieveScoreDocs<T>(whereClause, out totalResult, Skip, Take, sortProperty == null ? null : StaticReflection.GetMemberName<T>(sortProperty), sortPropertyType, direction);
 
                 List<string> retlist = new List<string>();
@@ -421,7 +416,7 @@ namespace Orthogonal
                 return docs.ScoreDocs[0];
             }
 
-            private IEnumerable<ScoreDoc> RetrieveScoreDocs<T>(IAspectQuery whereClause, out int totalResult, Int32 Skip = 0, Int32 Take = 0, string sortProperty = null,int sortPropertyType=Lucene.Net.Search.SortField.STRING, SortOrder direction= SortOrder.ASC) where T : class
+            private IEnumerable<ScoreDoc> RetrieveScoreDocs<T>(IAspectQuery whereClause, out int totalResult, Int32 Skip = 0, Int32 Take = 0, string sortProperty = null,SortFieldType sortPropertyType=SortFieldType.STRING, SortOrder direction= SortOrder.ASC) where T : class
             {
                 if (Take == 0)
                     Take = Config.MAX_RETURNED;
@@ -429,14 +424,14 @@ namespace Orthogonal
                 // of the key field.
                 Lucene.Net.Search.Filter FilterTypeQry = new Lucene.Net.Search.QueryWrapperFilter(new Lucene.Net.Search.WildcardQuery(new Lucene.Net.Index.Term(Infrastructure.Config.ENTITY_KEY_TERM_NAME, ObjectConverterUtil.DocumentObjectKeyPrefix<T>() + "*")));
 
-                int sortPropertyType2 = Lucene.Net.Search.SortField.STRING;
+                SortFieldType sortPropertyType2 = SortFieldType.STRING;
                 if (sortProperty != null)
                     sortPropertyType2 = ObjectConverterUtil.GetSortPropertyType(typeof(T).GetProperty(sortProperty).PropertyType);
                 return RetrieveScoreDocs(whereClause, out totalResult, Skip, Take,sortProperty,sortPropertyType,direction,FilterTypeQry);
             
             }
 
-            private IEnumerable<ScoreDoc> RetrieveScoreDocs(IAspectQuery whereClause, out int totalResult, Int32 Skip = 0, Int32 Take = 0, string sortProperty = null, int sortPropertyType = Lucene.Net.Search.SortField.STRING, SortOrder direction = SortOrder.ASC, Lucene.Net.Search.Filter FilterTypeQry=null)
+            private IEnumerable<ScoreDoc> RetrieveScoreDocs(IAspectQuery whereClause, out int totalResult, Int32 Skip = 0, Int32 Take = 0, string sortProperty = null, SortFieldType sortPropertyType = SortFieldType.STRING, SortOrder direction = SortOrder.ASC, Lucene.Net.Search.Filter FilterTypeQry=null)
             {
                 if (Take == 0)
                     Take = Config.MAX_RETURNED;
@@ -464,7 +459,6 @@ namespace Orthogonal
             public void Dispose()
             {
                 _idxreader.Dispose();
-                _idxSearcher.Dispose();
             }
         }
     }

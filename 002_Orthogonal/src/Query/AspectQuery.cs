@@ -3,7 +3,6 @@ using System.Linq.Expressions;
 using Orthogonal.Aspect;
 using Orthogonal.Utils;
 using Lucene.Net.Documents;
-using Lucene.Net.QueryParsers;
 using Lucene.Net.Search;
 using Lucene.Net;
 using System;
@@ -74,7 +73,7 @@ namespace Orthogonal.Query
             if (clause == QueryClause.SHOULDBEEQUAL) occur = Occur.SHOULD;
             if (clause == QueryClause.EXCLUDEEQUAL) occur = Occur.MUST_NOT;
 
-            ApectQueryHelpers.addRangeTermQuery<T>(propertyName, SearchValueStart, SearchValueStop, qry, occur, true);
+            ApectQueryHelpers.addRangeTermQuery<T>(propertyName, SearchValueStart, SearchValueStop, qry, occur, limitInclude);
 
             return this;
         }
