@@ -67,7 +67,7 @@ namespace Orthogonal.Tests
             };
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             Store.ShutDown();
             Directory.Delete(IdxPath, true);
