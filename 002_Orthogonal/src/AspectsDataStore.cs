@@ -75,12 +75,10 @@ namespace Orthogonal
                 Infrastructure.Config.ENTITY_SERIALIZE_COMPRESS_DATA = Boolean.Parse(config["compressData"]);
         }
         /// <summary>
-        /// Unlock forcibly removes a leftover write lock. The deletion is buffered and becomes
-        /// durable only on Flush or ShutDown.
+        /// The deletion is buffered and becomes durable only on Flush or ShutDown.
         /// </summary>
         public virtual void ClearIndex()
         {
-            IndexWriter.Unlock(_directory);
             _idxWriter.DeleteDocuments(new Lucene.Net.Search.MatchAllDocsQuery());
         }
         /// <summary>
@@ -427,7 +425,7 @@ namespace Orthogonal
                 SortFieldType sortPropertyType2 = SortFieldType.STRING;
                 if (sortProperty != null)
                     sortPropertyType2 = ObjectConverterUtil.GetSortPropertyType(typeof(T).GetProperty(sortProperty).PropertyType);
-                return RetrieveScoreDocs(whereClause, out totalResult, Skip, Take,sortProperty,sortPropertyType,direction,FilterTypeQry);
+                return RetrieveScoreDocs(whereClause, out totalResult, Skip, Take,sortProperty,sortPropertyType2,direction,FilterTypeQry);
             
             }
 

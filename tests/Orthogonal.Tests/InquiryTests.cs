@@ -17,9 +17,9 @@ namespace Orthogonal.Tests
             Store.Store(NewInvoice("1", "Customer 1", 10));
             Store.Store(NewInvoice("2", "Customer 1", 20));
             Store.Store(NewInvoice("3", "Customer 2", 30));
-            Store.Store(new Article { Id = 1, Rank = 10 });
-            Store.Store(new Article { Id = 2, Rank = 2 });
-            Store.Store(new Article { Id = 3, Rank = 30 });
+            Store.Store(new Article { Id = 1, Rank = 10, Tag = "a" });
+            Store.Store(new Article { Id = 2, Rank = 2, Tag = "a" });
+            Store.Store(new Article { Id = 3, Rank = 30, Tag = "a" });
             ins = new AspectsDataStore.AspectInquiry();
         }
 
@@ -83,11 +83,13 @@ namespace Orthogonal.Tests
         }
 
         [Fact]
-        public void RetrieveSimilarGivesTheSameCustomersOtherInvoices()
+        public void RetrieveSimilarGivesTheOtherObjectsSharingATermSortedByType()
         {
             int tot;
             List<Invoice> similar = ins.RetrieveSimilar<Invoice>(NewInvoice("1", "Customer 1", 10), x => x.CustomerName, out tot);
             Assert.Equal("2", similar.Single().InvoiceNumber);
+            List<Article> articles = ins.RetrieveSimilar<Article>(new Article { Id = 3 }, x => x.Tag, out tot, 0, 0, x => x.Rank);
+            Assert.Equal(new[] { 2, 10 }, articles.Select(x => x.Rank));
         }
 
         [Fact]

@@ -14,12 +14,13 @@ using Xunit;
 namespace Orthogonal.Tests
 {
     /// <summary>
-    /// A second stored type, with a numeric property to sort on.
+    /// A second stored type, with a numeric property to sort on and a tag to find similar ones by.
     /// </summary>
     public class Article
     {
         public int Id { get; set; }
         public int Rank { get; set; }
+        public string Tag { get; set; }
     }
 
     public class ArticleMap : PrimaryAspectMap<Article>
@@ -28,6 +29,7 @@ namespace Orthogonal.Tests
         {
             AddAspectFieldMap(x => x.Id, FieldIndexHandling.Exact, FieldStoreHandling.YES, FieldUseVector.NO);
             AddAspectFieldMap(x => x.Rank, FieldIndexHandling.Indexable, FieldStoreHandling.YES, FieldUseVector.NO);
+            AddAspectFieldMap(x => x.Tag, FieldIndexHandling.Keyword, FieldStoreHandling.NO, FieldUseVector.YES);
         }
     }
 

@@ -47,11 +47,13 @@ namespace Orthogonal.Tests
         }
 
         [Fact]
-        public void ClearIndexEmptiesTheIndexAndClearMapsForgetsTheBinder()
+        public void ClearIndexEmptiesTheIndexKeepingTheWriterLockAndClearMapsForgetsTheBinder()
         {
             Store.Store(NewInvoice("1", "Customer 1", 10));
             Store.ClearIndex();
             Assert.Equal(0, CountInvoices());
+            using (Lucene.Net.Store.Directory directory = Lucene.Net.Store.FSDirectory.Open(IdxPath))
+                Assert.True(Lucene.Net.Index.IndexWriter.IsLocked(directory));
 
             Store.ClearMaps();
             Store.RegisterMap(new InvoicePrimaryAspect());

@@ -44,7 +44,10 @@ namespace Orthogonal.Query
         private static AspectFieldMap GetFieldMap<T>(string propertyName)
         {
             IAspectMap _map = typeof(IAspectMap).IsAssignableFrom(typeof(T)) ? AspectMapManager.GetAspectMap<T>() : AspectMapManager.GetPrimaryAspectForType<T>();
-            return _map.AspectFieldMaps.SingleOrDefault(x => x.propertyInfo.Name == propertyName);
+            AspectFieldMap fieldMap = _map.AspectFieldMaps.SingleOrDefault(x => x.propertyInfo.Name == propertyName);
+            if (fieldMap == null)
+                throw new ApplicationException("No field map for " + propertyName);
+            return fieldMap;
         }
 
         private static Lucene.Net.Search.Query NumericQuery(AspectFieldMap fieldMap, object start, object stop, bool limitInclude)

@@ -61,6 +61,8 @@ namespace Orthogonal.Query
             IAspectMap _map = typeof(IAspectMap).IsAssignableFrom(typeof(T)) ? AspectMapManager.GetAspectMap<T>() : AspectMapManager.GetPrimaryAspectForType<T>();
             // SingleOrDefault throws if two field maps share this property name.
             var aspectFieldMap = _map.AspectFieldMaps.SingleOrDefault(x => x.propertyInfo.Name == propertyName);
+            if (aspectFieldMap == null)
+                throw new ApplicationException("No field map for " + propertyName);
 
             // Both bounds must be assignable to the mapped property type, so an Int32 property
             // with a long bound throws ApplicationException.
