@@ -27,7 +27,7 @@ namespace Orthogonal.Query
         {
             // Added as a required clause; Lucene matches nothing for a boolean query made only of
             // MUST_NOT clauses, so this gives exclusions a full set to subtract from.
-            ApectQueryHelpers.addMatchAllQuery( qry, Occur.MUST);
+            AspectQueryHelpers.addMatchAllQuery( qry, Occur.MUST);
             return this;
         }
 
@@ -35,7 +35,7 @@ namespace Orthogonal.Query
         {
            IAspectMap _map = typeof(IAspectMap).IsAssignableFrom(typeof(T)) ? AspectMapManager.GetAspectMap<T>() : AspectMapManager.GetPrimaryAspectForType<T>();
 
-            ApectQueryHelpers.addMatchAllQuery( qry, Occur.MUST);
+            AspectQueryHelpers.addMatchAllQuery( qry, Occur.MUST);
             return this;
         }
 
@@ -47,7 +47,7 @@ namespace Orthogonal.Query
             if (clause == QueryClause.EXCLUDEEQUAL) occur = Occur.MUST_NOT;
             if (clause == QueryClause.SHOULDBEEQUAL) occur = Occur.SHOULD;
 
-            ApectQueryHelpers.addTermQuery<T>(termName, SearchValue, qry, occur);
+            AspectQueryHelpers.addTermQuery<T>(termName, SearchValue, qry, occur);
             return this;
         }
 
@@ -75,7 +75,7 @@ namespace Orthogonal.Query
             if (clause == QueryClause.SHOULDBEEQUAL) occur = Occur.SHOULD;
             if (clause == QueryClause.EXCLUDEEQUAL) occur = Occur.MUST_NOT;
 
-            ApectQueryHelpers.addRangeTermQuery<T>(propertyName, SearchValueStart, SearchValueStop, qry, occur, limitInclude);
+            AspectQueryHelpers.addRangeTermQuery<T>(propertyName, SearchValueStart, SearchValueStop, qry, occur, limitInclude);
 
             return this;
         }

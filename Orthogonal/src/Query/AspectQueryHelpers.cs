@@ -11,7 +11,7 @@ namespace Orthogonal.Query
     /// <summary>
     /// Builds each clause as the field map of its property says the value was indexed.
     /// </summary>
-    public static class ApectQueryHelpers
+    public static class AspectQueryHelpers
     {
         public static void addMatchAllQuery(BooleanQuery qry, Occur occur)
         {
