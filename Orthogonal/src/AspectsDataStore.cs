@@ -89,7 +89,6 @@ namespace Orthogonal
         {
             IAspectMap indexProp = AspectMapManager.GetPrimaryAspectForType<T>();
             IndexReader idxreader = DirectoryReader.Open(_idxWriter, true);
-            IndexSearcher searcher = new IndexSearcher(idxreader);
             string key="";
             foreach (T match in objectList)
             {
@@ -142,7 +141,7 @@ namespace Orthogonal
             // The delete must come before the add. A buffered delete applies only to documents
             // added before it, so the new document survives; in the other order the fresh copy
             // would be removed too.
-            _idxWriter.DeleteDocuments(new Term(Infrastructure.Config.ENTITY_KEY_TERM_NAME, ObjectConverterUtil.BuildObjectKey<T>(TItem, primaryAspect as PrimaryAspectMap<T>)));
+            _idxWriter.DeleteDocuments(new Term(Infrastructure.Config.ENTITY_KEY_TERM_NAME, key));
             _idxWriter.AddDocument(doc);
 
             // Changes are committed once the writer buffers more than MAX_FLUSH_COUNT documents;
@@ -225,7 +224,6 @@ namespace Orthogonal
             /// </summary>
             public string[] GetObjectTerms<T>(object key,Expression<Func<T, object>> expression) where T : class
             {
-                IAspectMap primaryAspect = AspectMapManager.GetPrimaryAspectForType<T>();
                 string expressionName = StaticReflection.GetMemberName<T>(expression);
                 ScoreDoc doc = GetScoreDoc<T>( key);
                 if (doc == null)
@@ -304,7 +302,6 @@ namespace Orthogonal
 
             public void Count<T>(IAspectQuery whereClause, out int totalResults) where T : class
             {
-                IAspectMap primaryIndexMap = AspectMapManager.GetPrimaryAspectForType<T>();
                 RetrieveScoreDocs<T>(whereClause, out totalResults, 0, 0, null, SortFieldType.STRING);
                
             }
@@ -326,7 +323,6 @@ namespace Orthogonal
                 if (Take == 0)
                     Take = Config.MAX_RETURNED;
                 IAspectMap primaryIndexMap = AspectMapManager.GetPrimaryAspectForType<T>();
-                string testComparingProperty = comparingProperty;
 
                 string key = ObjectConverterUtil.BuildObjectKey<T>(queryObject, primaryIndexMap as PrimaryAspectMap<T>);
 
@@ -339,7 +335,7 @@ namespace Orthogonal
                 ScoreDoc scoreDoc = queryObjectDoc.ScoreDocs[0];
                 // The comparing property must be indexed with term vectors; otherwise this returns
                 // null and the loop below throws.
-                Terms termFreqV = _idxreader.GetTermVector(scoreDoc.Doc, testComparingProperty);
+                Terms termFreqV = _idxreader.GetTermVector(scoreDoc.Doc, comparingProperty);
 
                 AspectQuery aspectQry = new AspectQuery();
                 for (int i = 0; i < termFreqV.Count; i++)
@@ -375,7 +371,6 @@ namespace Orthogonal
             {
                 if (Take == 0)
                     Take = Config.MAX_RETURNED;
-                IAspectMap primaryIndexMap = AspectMapManager.GetPrimaryAspectForType<T>();
 
                 SortFieldType sortPropertyType = sortProperty == null ? SortFieldType.STRING : ObjectConverterUtil.GetSortPropertyType(typeof(T).GetProperty(StaticReflection.GetMemberName<T>(sortProperty)).PropertyType);
                 IEnumerable<ScoreDoc> scoreDocs = RetrieveScoreDocs<T>(whereClause, out totalResult, Skip, Take, sortProperty == null ? null : StaticReflection.GetMemberName<T>(sortProperty), sortPropertyType, direction);
@@ -404,7 +399,6 @@ namespace Orthogonal
             }
             private ScoreDoc GetScoreDoc<T>(object key) where T : class
             {
-                IAspectMap primaryAspect = AspectMapManager.GetPrimaryAspectForType<T>();
                 // Keys in the index carry a per-type prefix, so callers pass the bare key and the
                 // same key value in two types never collides.
                 string ki= ObjectConverterUtil.DocumentObjectKeyPrefix<T>()  + key.ToString();

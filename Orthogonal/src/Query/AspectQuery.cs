@@ -33,8 +33,6 @@ namespace Orthogonal.Query
 
         public AspectQuery AddMatchAllClause<T>()
         {
-           IAspectMap _map = typeof(IAspectMap).IsAssignableFrom(typeof(T)) ? AspectMapManager.GetAspectMap<T>() : AspectMapManager.GetPrimaryAspectForType<T>();
-
             AspectQueryHelpers.addMatchAllQuery( qry, Occur.MUST);
             return this;
         }
