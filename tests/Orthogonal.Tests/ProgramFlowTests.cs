@@ -1,4 +1,5 @@
 using System.Linq;
+using Orthogonal.Infrastructure;
 using Orthogonal.Query;
 using OrthogonalSimpleApp.Aspects;
 using OrthogonalSimpleApp.Models;
@@ -26,11 +27,11 @@ namespace Orthogonal.Tests
                 AspectQuery qry = new AspectQuery();
                 qry.AddClause<Invoice>(x => x.CustomerName, "Customer 1", QueryClause.MUST);
                 qry.AddClause<Invoice>(x => x.Notes, "dated", QueryClause.SHOULD);
-                Assert.Equal(1000, ins.Retrieve<Invoice>(qry, out tot).Count());
+                Assert.Equal(Config.MAX_RETURNED, ins.Retrieve<Invoice>(qry, out tot).Count());
                 Assert.Equal(2000, tot);
 
                 qry = new AspectQuery().AddRangeClause<InvoiceMaxValItem>(x => x.ItemPrice, 5d, 40d, true, QueryClause.MUST);
-                Assert.Equal(1000, ins.Retrieve<Invoice>(qry, out tot).Count());
+                Assert.Equal(Config.MAX_RETURNED, ins.Retrieve<Invoice>(qry, out tot).Count());
                 qry = new AspectQuery().AddRangeClause<InvoiceMaxValItem>(x => x.ItemPrice, 30.3d, 40d, true, QueryClause.MUST);
                 Assert.Empty(ins.Retrieve<Invoice>(qry, out tot));
             }
