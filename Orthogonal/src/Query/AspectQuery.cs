@@ -56,11 +56,7 @@ namespace Orthogonal.Query
 
         public AspectQuery AddRangeClause<T>(string propertyName, object SearchValueStart, object SearchValueStop, bool limitInclude, QueryClause clause)
         {
-            IAspectMap _map = typeof(IAspectMap).IsAssignableFrom(typeof(T)) ? AspectMapManager.GetAspectMap<T>() : AspectMapManager.GetPrimaryAspectForType<T>();
-            // SingleOrDefault throws if two field maps share this property name.
-            var aspectFieldMap = _map.AspectFieldMaps.SingleOrDefault(x => x.propertyInfo.Name == propertyName);
-            if (aspectFieldMap == null)
-                throw new ApplicationException("No field map for " + propertyName);
+            var aspectFieldMap = AspectQueryHelpers.GetFieldMap<T>(propertyName);
 
             // Both bounds must be assignable to the mapped property type, so an Int32 property
             // with a long bound throws ApplicationException.

@@ -41,9 +41,10 @@ namespace Orthogonal.Query
                 qry.Add(TermRangeQuery.NewStringRange(termName, Convert.ToString(SearchValueStart, CultureInfo.InvariantCulture), Convert.ToString(SearchValueStop, CultureInfo.InvariantCulture), limitInclude, limitInclude), occur);
         }
 
-        private static AspectFieldMap GetFieldMap<T>(string propertyName)
+        internal static AspectFieldMap GetFieldMap<T>(string propertyName)
         {
             IAspectMap _map = typeof(IAspectMap).IsAssignableFrom(typeof(T)) ? AspectMapManager.GetAspectMap<T>() : AspectMapManager.GetPrimaryAspectForType<T>();
+            // SingleOrDefault throws if two field maps share this property name.
             AspectFieldMap fieldMap = _map.AspectFieldMaps.SingleOrDefault(x => x.propertyInfo.Name == propertyName);
             if (fieldMap == null)
                 throw new ApplicationException("No field map for " + propertyName);
