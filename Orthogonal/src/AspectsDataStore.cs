@@ -252,10 +252,7 @@ namespace Orthogonal
                 if (Take == 0)
                     Take = Config.MAX_RETURNED;
                 IAspectMap primaryIndexMap = AspectMapManager.GetPrimaryAspectForType<T>();
-                SortFieldType sortPropertyType = SortFieldType.STRING;
-                if (sortProperty != null)
-                    sortPropertyType = ObjectConverterUtil.GetSortPropertyType(typeof(T).GetProperty(sortProperty).PropertyType);
-                IEnumerable<ScoreDoc> scoreDocs = RetrieveScoreDocs<T>(whereClause, out totalResults, Skip, Take, sortProperty, sortPropertyType, direction);
+                IEnumerable<ScoreDoc> scoreDocs = RetrieveScoreDocs<T>(whereClause, out totalResults, Skip, Take, sortProperty, direction);
 
                 List<T> retlist = new List<T>();
                 Document doc;
@@ -302,7 +299,7 @@ namespace Orthogonal
 
             public void Count<T>(IAspectQuery whereClause, out int totalResults) where T : class
             {
-                RetrieveScoreDocs<T>(whereClause, out totalResults, 0, 0, null, SortFieldType.STRING);
+                RetrieveScoreDocs<T>(whereClause, out totalResults, 0, 0, null);
                
             }
 
@@ -372,8 +369,7 @@ namespace Orthogonal
                 if (Take == 0)
                     Take = Config.MAX_RETURNED;
 
-                SortFieldType sortPropertyType = sortProperty == null ? SortFieldType.STRING : ObjectConverterUtil.GetSortPropertyType(typeof(T).GetProperty(StaticReflection.GetMemberName<T>(sortProperty)).PropertyType);
-                IEnumerable<ScoreDoc> scoreDocs = RetrieveScoreDocs<T>(whereClause, out totalResult, Skip, Take, sortProperty == null ? null : StaticReflection.GetMemberName<T>(sortProperty), sortPropertyType, direction);
+                IEnumerable<ScoreDoc> scoreDocs = RetrieveScoreDocs<T>(whereClause, out totalResult, Skip, Take, sortProperty == null ? null : StaticReflection.GetMemberName<T>(sortProperty), direction);
 
                 List<string> retlist = new List<string>();
                 Document doc;
@@ -408,7 +404,7 @@ namespace Orthogonal
                 return docs.ScoreDocs[0];
             }
 
-            private IEnumerable<ScoreDoc> RetrieveScoreDocs<T>(IAspectQuery whereClause, out int totalResult, Int32 Skip = 0, Int32 Take = 0, string sortProperty = null,SortFieldType sortPropertyType=SortFieldType.STRING, SortOrder direction= SortOrder.ASC) where T : class
+            private IEnumerable<ScoreDoc> RetrieveScoreDocs<T>(IAspectQuery whereClause, out int totalResult, Int32 Skip = 0, Int32 Take = 0, string sortProperty = null, SortOrder direction= SortOrder.ASC) where T : class
             {
                 if (Take == 0)
                     Take = Config.MAX_RETURNED;
@@ -416,10 +412,10 @@ namespace Orthogonal
                 // of the key field.
                 Lucene.Net.Search.Filter FilterTypeQry = new Lucene.Net.Search.QueryWrapperFilter(new Lucene.Net.Search.WildcardQuery(new Lucene.Net.Index.Term(Infrastructure.Config.ENTITY_KEY_TERM_NAME, ObjectConverterUtil.DocumentObjectKeyPrefix<T>() + "*")));
 
-                SortFieldType sortPropertyType2 = SortFieldType.STRING;
+                SortFieldType sortPropertyType = SortFieldType.STRING;
                 if (sortProperty != null)
-                    sortPropertyType2 = ObjectConverterUtil.GetSortPropertyType(typeof(T).GetProperty(sortProperty).PropertyType);
-                return RetrieveScoreDocs(whereClause, out totalResult, Skip, Take,sortProperty,sortPropertyType2,direction,FilterTypeQry);
+                    sortPropertyType = ObjectConverterUtil.GetSortPropertyType(typeof(T).GetProperty(sortProperty).PropertyType);
+                return RetrieveScoreDocs(whereClause, out totalResult, Skip, Take,sortProperty,sortPropertyType,direction,FilterTypeQry);
             
             }
 
